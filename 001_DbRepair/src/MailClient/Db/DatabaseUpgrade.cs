@@ -37,11 +37,11 @@ namespace MailClient.Db
                             {
                                 calDavAccount.CalendarUserAddressSet = new string[0];
                                 calDavAccount.DefaultCalendarPath = null;
-                                calDavAccount.DefaultCalendarPriority = DefaultFolderPriority.None;
+                                calDavAccount.DefaultCalendarPriority = DefaultFolderPriority.NotSet;
                                 calDavAccount.DefaultContactsPath = null;
-                                calDavAccount.DefaultContactsPriority = DefaultFolderPriority.None;
+                                calDavAccount.DefaultContactsPriority = DefaultFolderPriority.NotSet;
                                 calDavAccount.DefaultTasksPath = null;
-                                calDavAccount.DefaultTasksPriority = DefaultFolderPriority.None;
+                                calDavAccount.DefaultTasksPriority = DefaultFolderPriority.NotSet;
                                 calDavAccount.PrincipalUri = null;
                                 calDavAccount.ScheduleInboxUri = null;
                                 calDavAccount.ScheduleOutboxUri = null;
