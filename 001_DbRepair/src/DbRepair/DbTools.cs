@@ -61,7 +61,7 @@ namespace DbRepair
 
             connectionType = typeof(System.Data.SQLite.SQLiteConnection);
             exceptionType = typeof(System.Data.SQLite.SQLiteException);
-            errorCodeProperty = exceptionType.GetProperty("ErrorCode", typeof(System.Data.SQLite.SQLiteErrorCode));
+            errorCodeProperty = exceptionType.GetProperty("ResultCode", typeof(System.Data.SQLite.SQLiteErrorCode));
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
