@@ -254,6 +254,15 @@ namespace DbRepair
                             {
                                 if (GetSqliteError(ex) != SQLiteErrorCode.Constraint)
                                     throw;
+                                // System.Data.SQLite 2 leaves the failed statement unreset, so the next row
+                                // could not bind; the reset reports the same constraint error once more
+                                try
+                                {
+                                    ((SQLiteCommand)destCommand).Reset();
+                                }
+                                catch (DbException)
+                                {
+                                }
                             }
                         }
                     }
