@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DbRepair.Tests
@@ -35,6 +36,20 @@ namespace DbRepair.Tests
             byte[] bytes = File.ReadAllBytes(path);
             Assert.NotEqual(0, bytes[32] | bytes[33] | bytes[34] | bytes[35]); // the freelist has a trunk page
             Assert.False(DbTools.IsCorrupted(path, null, CheckMode.Header));
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose(); // the check closed the file
+
+            // The first trunk page points back to itself, then the page size reads 0
+            int trunk = bytes[32] << 24 | bytes[33] << 16 | bytes[34] << 8 | bytes[35];
+            byte pageSizeByte = bytes[16];
+            Array.Copy(bytes, 32, bytes, (trunk - 1) * (pageSizeByte << 8 | bytes[17]), 4);
+            foreach (byte size in new[] { pageSizeByte, (byte)0 })
+            {
+                bytes[16] = size;
+                File.WriteAllBytes(path, bytes);
+                var check = Task.Run(() => DbTools.IsCorrupted(path, null, CheckMode.Header));
+                Assert.True(check.Wait(10000) && check.Result);
+            }
+            bytes[16] = pageSizeByte;
 
             bytes[32] = 0x7F; // first trunk page far past the end of the file
             File.WriteAllBytes(path, bytes);

@@ -330,23 +330,27 @@ namespace DbRepair
             }
             else
             {
-                BinaryReader reader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                var stringLength = reader.BaseStream.Length;
-                if (stringLength < 100) return true; // No header
-                if (Encoding.ASCII.GetString(reader.ReadBytes(16)) != "SQLite format 3\0") return true; // Invalid header
-                reader.BaseStream.Seek(16, SeekOrigin.Begin); // Get header value
-                var pageSize = (uint)reader.ReadUInt16();
-                pageSize = pageSize == 1 ? 65536 : pageSize * 256;
-                reader.BaseStream.Seek(32, SeekOrigin.Begin);
-                var tableRoot = Swap(reader.ReadUInt32());
-                while (tableRoot != 0)
+                using (BinaryReader reader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
-                    var pagePosition = (long)(tableRoot - 1) * pageSize;
-                    if (pagePosition > stringLength - 4) return true;
-                    reader.BaseStream.Seek(pagePosition, SeekOrigin.Begin);
-                    tableRoot = Swap(reader.ReadUInt32());
+                    var stringLength = reader.BaseStream.Length;
+                    if (stringLength < 100) return true; // No header
+                    if (Encoding.ASCII.GetString(reader.ReadBytes(16)) != "SQLite format 3\0") return true; // Invalid header
+                    reader.BaseStream.Seek(16, SeekOrigin.Begin); // Get header value
+                    var pageSize = (uint)reader.ReadUInt16();
+                    pageSize = pageSize == 1 ? 65536 : pageSize * 256;
+                    reader.BaseStream.Seek(32, SeekOrigin.Begin);
+                    var tableRoot = Swap(reader.ReadUInt32());
+                    var pageCount = pageSize == 0 ? 0 : stringLength / pageSize;
+                    while (tableRoot != 0)
+                    {
+                        if (--pageCount < 0) return true; // More trunk pages than the file holds: the chain loops
+                        var pagePosition = (long)(tableRoot - 1) * pageSize;
+                        if (pagePosition > stringLength - 4) return true;
+                        reader.BaseStream.Seek(pagePosition, SeekOrigin.Begin);
+                        tableRoot = Swap(reader.ReadUInt32());
+                    }
+                    return false;
                 }
-                return false;
             }
         }
         
