@@ -94,11 +94,13 @@ namespace DbRepair.Tests
                 long rows = (long)TestDb.Scalar(connection, "SELECT count(*) FROM a");
                 Assert.InRange(rows, 1900L, 1999L);
                 Assert.Equal(rows, TestDb.Scalar(connection, "SELECT count(DISTINCT v) FROM a"));
-                // b's rows arrive first through the trigger; copying b then skips them as duplicates
-                Assert.Equal(2000L, TestDb.Scalar(connection, "SELECT count(*) FROM b"));
+                // Row 1 of b breaks its CHECK and is skipped; the rows after it still arrive
+                Assert.Equal(1999L, TestDb.Scalar(connection, "SELECT count(*) FROM b"));
+                // The trigger comes after the rows, so it logged none of them
+                Assert.Equal(0L, TestDb.Scalar(connection, "SELECT count(*) FROM log"));
                 Assert.Equal(rows, TestDb.Scalar(connection, "SELECT count(*) FROM a_view"));
                 Assert.True(DbTools.TableExists(connection, "a_v"));
-                Assert.True(DbTools.TableExists(connection, "a_to_b"));
+                Assert.True(DbTools.TableExists(connection, "a_log"));
                 Assert.True(DbTools.IsAutoVacuum(connection));
             }
             Assert.Equal(7, DbTools.GetSchemaVersion(copy));

@@ -24,9 +24,9 @@ namespace DbRepair.Tests
         }
 
         /// <summary>
-        /// Table a holds rows 1 to 2000 on about fifty pages; b mirrors it through a trigger, and
-        /// an index, a view and user_version 7 complete the schema. A page in the middle of a is
-        /// overwritten after the file is closed.
+        /// Table a holds rows 1 to 2000 on about fifty pages; b copies them, though its CHECK refuses
+        /// row 1, and a trigger logs new rows of a. An index, a view and user_version 7 complete the
+        /// schema. A page in the middle of a is overwritten after the file is closed.
         /// </summary>
         public static string CreateDamaged()
         {
@@ -38,9 +38,10 @@ namespace DbRepair.Tests
                     "CREATE TABLE a(id INTEGER PRIMARY KEY, v TEXT);" +
                     "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<2000) " +
                     "INSERT INTO a SELECT i, 'row ' || i || printf('%.80c', '.') FROM n;" +
-                    "CREATE TABLE b(id INTEGER PRIMARY KEY, v TEXT);" +
-                    "INSERT INTO b SELECT * FROM a;" +
-                    "CREATE TRIGGER a_to_b AFTER INSERT ON a BEGIN INSERT INTO b VALUES(new.id, new.v); END;" +
+                    "CREATE TABLE b(id INTEGER PRIMARY KEY, v TEXT CHECK(id > 1));" +
+                    "pragma ignore_check_constraints=ON;INSERT INTO b SELECT * FROM a;pragma ignore_check_constraints=OFF;" +
+                    "CREATE TABLE log(id INTEGER);" +
+                    "CREATE TRIGGER a_log AFTER INSERT ON a BEGIN INSERT INTO log VALUES(new.id); END;" +
                     "CREATE INDEX a_v ON a(v);" +
                     "CREATE VIEW a_view AS SELECT id FROM a;");
                 pageSize = Convert.ToInt64(Scalar(connection, "pragma page_size;"));

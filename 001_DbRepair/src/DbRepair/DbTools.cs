@@ -135,7 +135,7 @@ namespace DbRepair
             {
                 using (var sourceCommand = source.CreateCommand())
                 {
-                    sourceCommand.CommandText = @"SELECT sql FROM sqlite_master WHERE sql NOT NULL AND type IN ('index','trigger','view') AND name NOT LIKE 'sqlite_%'";
+                    sourceCommand.CommandText = @"SELECT sql FROM sqlite_master WHERE sql NOT NULL AND type IN ('index','view') AND name NOT LIKE 'sqlite_%'";
                     using (var reader = sourceCommand.ExecuteReader())
                     {
                         while (reader.Read())
@@ -172,6 +172,23 @@ namespace DbRepair
                         }
                         else
                             throw;
+                    }
+                }
+
+                // Create the triggers last, so that they don't fire on the copied rows
+                using (var sourceCommand = source.CreateCommand())
+                {
+                    sourceCommand.CommandText = @"SELECT sql FROM sqlite_master WHERE sql NOT NULL AND type='trigger' AND name NOT LIKE 'sqlite_%'";
+                    using (var reader = sourceCommand.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            using (var destCommand = destination.CreateCommand())
+                            {
+                                destCommand.CommandText = reader.GetString(0);
+                                destCommand.ExecuteNonQuery();
+                            }
+                        }
                     }
                 }
 
