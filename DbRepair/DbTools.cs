@@ -69,7 +69,7 @@ namespace DbRepair
 
         public static void CopyDatabase(IDbConnection source, IDbConnection destination, bool forceAutoVacuum)
         {
-            var corruptTables = new List<String>();
+            var tablesToCopy = new List<String>();
 
             int autoVacuum;
 
@@ -115,11 +115,11 @@ namespace DbRepair
                             string sql = reader.GetString(2);
 
                             // Create table
-                            CopyTable(source, destination, reader.GetString(0), reader.GetString(1), reader.GetString(2));
+                            CopyTable(source, destination, tableName, reader.GetString(1), sql);
                             
 							// Copy table contents
                             if (!sql.StartsWith("CREATE VIRTUAL TABLE ", StringComparison.OrdinalIgnoreCase))
-                                corruptTables.Add(tableName);
+                                tablesToCopy.Add(tableName);
                         }
                     }
                 }
@@ -149,7 +149,7 @@ namespace DbRepair
                     }
                 }
 
-                foreach (string table in corruptTables)
+                foreach (string table in tablesToCopy)
                 {
                     try
                     {
@@ -349,22 +349,22 @@ namespace DbRepair
             {
                 using (BinaryReader reader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
-                    var stringLength = reader.BaseStream.Length;
-                    if (stringLength < 100) return true; // No header
+                    var fileLength = reader.BaseStream.Length;
+                    if (fileLength < 100) return true; // No header
                     if (Encoding.ASCII.GetString(reader.ReadBytes(16)) != "SQLite format 3\0") return true; // Invalid header
                     reader.BaseStream.Seek(16, SeekOrigin.Begin); // Get header value
                     var pageSize = (uint)reader.ReadUInt16();
                     pageSize = pageSize == 1 ? 65536 : pageSize * 256;
                     reader.BaseStream.Seek(32, SeekOrigin.Begin);
-                    var tableRoot = Swap(reader.ReadUInt32());
-                    var pageCount = pageSize == 0 ? 0 : stringLength / pageSize;
-                    while (tableRoot != 0)
+                    var trunkPage = Swap(reader.ReadUInt32());
+                    var pageCount = pageSize == 0 ? 0 : fileLength / pageSize;
+                    while (trunkPage != 0)
                     {
                         if (--pageCount < 0) return true; // More trunk pages than the file holds: the chain loops
-                        var pagePosition = (long)(tableRoot - 1) * pageSize;
-                        if (pagePosition > stringLength - 4) return true;
+                        var pagePosition = (long)(trunkPage - 1) * pageSize;
+                        if (pagePosition > fileLength - 4) return true;
                         reader.BaseStream.Seek(pagePosition, SeekOrigin.Begin);
-                        tableRoot = Swap(reader.ReadUInt32());
+                        trunkPage = Swap(reader.ReadUInt32());
                     }
                     return false;
                 }
