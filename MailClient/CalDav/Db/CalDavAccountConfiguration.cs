@@ -19,7 +19,6 @@ namespace MailClient.CalDav.Db
             // Stored as given; the trailing slash is added by the Host getter, not here.
             this.host = host;
             this.accountCredentialsModel = accountCredentialsModel;
-            this.notificationSettings = notificationSettings;
 
             // notificationSettings must not be null here, or the subscription below throws; the
             // lazy getter only covers a null left by deserialization.
