@@ -74,9 +74,9 @@ namespace MailClient.CalDav.Db
         {
             get
             {
-                string an = base.AccountName;
-                if (!String.IsNullOrEmpty(an))
-                    return an;
+                string accountName = base.AccountName;
+                if (!String.IsNullOrEmpty(accountName))
+                    return accountName;
                 else
                     return Host;
             }
